@@ -73,7 +73,6 @@ internal static partial class Cosmetics
         CatalogVersion++;
     }
 
-    static List<Hat> hats = new List<Hat>(BuiltIn);
 
     internal static readonly bool OnScoreboard = false;
 
@@ -86,6 +85,7 @@ internal static partial class Cosmetics
         new Hat { Id = "propeller", Name = "Propeller Cap", File = "propeller.png", Width = 0.95f, Sink = 0.55f },
         new Hat { Id = "cone",      Name = "Traffic Cone",  File = "cone.png",      Width = 0.80f, Sink = 0.30f, Shift = -0.23f },
     };
+    static List<Hat> hats = new List<Hat>(BuiltIn);
 
     // The glasses sent on the online list, and the same per box.
     static List<Glasses> glasses = new List<Glasses>();

@@ -71,7 +71,7 @@ namespace BoplCosmetics
         static int ChoiceCount(BoxUi ui) => ui.Choices.Count + 1 + ui.GlassesChoices.Count;
 
         // The glasses choice behind a grid cell, or null when the cell is a hat (or None).
-        internal static Cosmetics.Glasses GlassesAt(BoxUi ui, int choice)
+        static Cosmetics.Glasses GlassesAt(BoxUi ui, int choice)
         {
             // With 3 hats and 2 glasses the cells are 0 None, 1–3 hats and 4–5 glasses. Choice 4
             // gives i = 4 − 3 − 1 = 0, the first glasses; choice 2 gives i = −2, so null.

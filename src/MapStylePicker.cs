@@ -178,7 +178,7 @@ static class MapStylePicker
     {
         // Siblings made later draw on top, so fill covers edge; the multiplier works out to 50/36,
         // about 1.39, for the 72-tall edge and 1.5625 for the 64-tall fill.
-        var image = HatPicker.NewImage(name, pill, HatPicker.RoundedSprite, filled: true);
+        var image = HatPicker.NewImage(name, pill, HatPicker.RoundedSprite, sliced: true);
         image.rectTransform.sizeDelta = size;
         // Corners as round as the pill is tall.
         image.pixelsPerUnitMultiplier = 50f / (size.y / 2f);
@@ -200,7 +200,7 @@ static class MapStylePicker
             return Mathf.Clamp01(stem / 2f + 0.5f) * Mathf.Clamp01(head / 2f + 0.5f);
         }, Vector4.zero);
 
-        var image = HatPicker.NewImage(name, pill, arrowSprite, filled: false);
+        var image = HatPicker.NewImage(name, pill, arrowSprite, sliced: false);
         image.color = Ink;
         var transform = image.rectTransform;
         transform.sizeDelta = new Vector2(26f, 26f);

@@ -194,9 +194,9 @@ namespace BoplCosmetics
                     // skipped.
                     if (!Enum.TryParse(part0, out part)) continue;
                     Rainbow.PaintAhead(pic, color, part);
-                    // Only Whole and Bow get every frame: with FrameCount 3 they paint color,
+                    // Only Body and Bow get every frame: with FrameCount 3 they paint color,
                     // color@1 and color@2, while other parts paint only color.
-                    if (part == Rainbow.Part.Whole || part == Rainbow.Part.Bow)
+                    if (part == Rainbow.Part.Body || part == Rainbow.Part.Bow)
                         for (int f = 1; f < frames; f++) Rainbow.PaintAhead(pic, color + "@" + f, part);
                 }
             }
