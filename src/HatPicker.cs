@@ -185,7 +185,7 @@ namespace BoplCosmetics
                     else
                         GridInput(ui);
                 }
-                else if (box.menuState == CharSelectMenu.selectcharacter && OpenPressed(box))
+                else if (Cosmetics.Shown && box.menuState == CharSelectMenu.selectcharacter && OpenPressed(box))
                 {
                     Open(ui);
                 }

@@ -96,17 +96,16 @@ static class LoadedArrow
 
         // The column they mirror round, and how far either may reach.
         float axis = Centre(boxes[second]);
-        float reach = 0f;
+        // reach is the second run's widest distance from the axis, so axis 20 and a box from 12
+        // to 26 gives 8.
+        float reach = Math.Max(axis - boxes[second].xMin, boxes[second].xMax - axis);
         var others = new List<int>();
-        // Walks runs from the second down and stops at the first under a thirtieth of the largest;
-        // reach becomes their widest distance from the axis, so axis 20 and a box from 12 to 26
-        // gives 8.
+        // Walks runs from the second down and stops at the first under a thirtieth of the largest.
         for (int r = 1; r < order.Count; r++)
         {
             int i = order[r];
             if (sizes[i] * 30 < sizes[big]) break;
             others.Add(i);
-            reach = Math.Max(reach, Math.Max(axis - boxes[i].xMin, boxes[i].xMax - axis));
         }
         // The two-cell margin also lets border-touching runs just outside these boxes pass the
         // column test further down.

@@ -68,6 +68,8 @@ static class MapStylePicker
         if (!here)
         {
             if (root != null && root.activeSelf) root.SetActive(false);
+            // The menu's hint says M also switches, so it still does in its lobby.
+            if (HatPicker.InLobby && MPressed()) Step(+1);
             return;
         }
         // Built on first need in the lobby, and after that only shown and hidden.
@@ -92,8 +94,7 @@ static class MapStylePicker
             }
         }
         // M cycles too, but not while something on the lobby is taking typed keys.
-        var keys = Keyboard.current;
-        if (keys != null && keys.mKey.wasPressedThisFrame && !LobbyUi.TypingInTextBox()) Step(+1);
+        if (MPressed()) Step(+1);
 
         var style = PlatformStyles.Current;
         if (style.Name != showing)
@@ -116,6 +117,12 @@ static class MapStylePicker
         // either side of centre.
         left.anchoredPosition = new Vector2(-Size.x / 2 + 28f - Mathf.Abs(lean), -5f);
         right.anchoredPosition = new Vector2(Size.x / 2 - 28f + Mathf.Abs(lean), -5f);
+    }
+
+    static bool MPressed()
+    {
+        var keys = Keyboard.current;
+        return keys != null && keys.mKey.wasPressedThisFrame && !LobbyUi.TypingInTextBox();
     }
 
     internal static void Step(int by)

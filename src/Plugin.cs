@@ -33,6 +33,8 @@ namespace BoplCosmetics
             Log = Logger;
             // Awake runs on Unity's main thread, so this id is the main thread's.
             Cosmetics.MainThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
+            // Bind below saves the file, so whether it was there already is read first.
+            bool ownFileExists = File.Exists(Config.ConfigFilePath);
             // The "Cosmetics" switch in Bopl Menu's MODS menu saves this setting.
             ShowEntry = Config.Bind("General", "ShowCosmetics", true, "Whether you see cosmetics (hats, glasses, flag and rainbow colours); on by default. It's the \"Cosmetics\" switch in Bopl Menu's MODS menu, and flipping it saves it here. Off, nobody's show on your screen; map styles still do, and other players still see yours. Without Bopl Menu cosmetics are always shown.");
             Cosmetics.Shown = ShowEntry.Value;
@@ -50,7 +52,7 @@ namespace BoplCosmetics
             // The tweaks' hat settings only seed our own, the first time: once this file
             // exists it's the one edited, and editing the tweaks' file afterwards changes
             // nothing here.
-            Dictionary<string, string> fromTweaks = File.Exists(Config.ConfigFilePath) ? null : ReadHatsFromTweaksConfig();
+            Dictionary<string, string> fromTweaks = ownFileExists ? null : ReadHatsFromTweaksConfig();
             Cosmetics.Init(Config, fromTweaks);
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
             Rainbow.Init();
