@@ -190,6 +190,7 @@ public sealed class SlimeController : MonoBehaviour
     public SpriteRenderer body;
     public State getCurrentState() => state;
     public SpriteRenderer GetPlayerSprite() => body;
+    void Awake() { if (body == null) body = GetComponentInChildren<SpriteRenderer>(); }
     /// <summary>The game's per-frame step: runs along at its speed while running.</summary>
     public float speed;
     void Update() { if (state == State.Running) transform.localPosition += new Vector3(speed * Time.deltaTime, 0, 0); }
