@@ -73,7 +73,6 @@ internal static partial class Cosmetics
         CatalogVersion++;
     }
 
-
     internal static readonly bool OnScoreboard = false;
 
     /// <summary>
