@@ -33,6 +33,30 @@ public static class Screens
 
     public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
 
+    /// <summary>Runs frames a few milliseconds apart until a new log line holds the text; false after some seconds.</summary>
+    public static bool FramesUntil(string text, int seconds = 10)
+    {
+        int from = Log.Count;
+        var end = System.DateTime.UtcNow.AddSeconds(seconds);
+        while (System.DateTime.UtcNow < end)
+        {
+            Engine.Frame();
+            for (int i = from; i < Log.Count; i++) if (Log[i].Contains(text)) return true;
+            System.Threading.Thread.Sleep(5);
+        }
+        return false;
+    }
+
+    /// <summary>The signed-in player enters the Steam lobby with this id (0: no lobby).</summary>
+    public static Steamworks.Data.Lobby SteamLobby(ulong id)
+    {
+        if (SteamManager.instance == null) Object.DontDestroyOnLoad(new GameObject("SteamManager").AddComponent<SteamManager>().gameObject);
+        var lobby = new Steamworks.Data.Lobby(id);
+        if (id != 0) lobby.Join(SteamClient.SteamId, SteamClient.Name);
+        SteamManager.instance.currentLobby = lobby;
+        return lobby;
+    }
+
     static Sprite Picture(string name, int w, int h, System.Func<int, int, Color32> at, Vector2 pivot)
     {
         var t = new Texture2D(w, h) { name = name };
