@@ -68,13 +68,13 @@ public static class Screens
         return s;
     }
 
-    /// <summary>A slime body, bottom row first: a grey dome with two white eyes.</summary>
+    /// <summary>A slime body, bottom row first: a green dome (the player colour tints it) with two white eyes.</summary>
     public static Sprite Body() => Picture("slime_idle", 64, 48, (x, y) =>
     {
         float dx = (x - 32) / 30f, dy = y / 44f;
         if (dx * dx + dy * dy > 1) return new Color32(0, 0, 0, 0);
         bool eye = y >= 24 && y < 32 && (x >= 20 && x < 27 || x >= 37 && x < 44);
-        return eye ? new Color32(255, 255, 255, 255) : new Color32(150, 150, 150, 255);
+        return eye ? new Color32(255, 255, 255, 255) : new Color32(40, 210, 50, 255);
     }, new Vector2(0.5f, 0f));
 
     /// <summary>A bow with its loaded arrow drawn in green down the middle.</summary>
@@ -144,6 +144,7 @@ public static class Screens
     /// <summary>A match: "grass", "snow" or "moon" platforms, and a slime for each player.</summary>
     public static List<SlimeController> Match(string stage, int players)
     {
+        Frames(1);   // the lobby is seen with its last ready box before the game leaves it
         SceneManager.LoadScene("Level_" + stage);
         GameSession.inMenus = false;
         var cam = new GameObject("Main Camera").AddComponent<Camera>();
