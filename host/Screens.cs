@@ -31,6 +31,14 @@ public static class Screens
         Chainloader.Load(typeof(BoplCosmetics.Plugin));
     }
 
+    /// <summary>Serves a list folder on this machine and points the list's web sources at it.</summary>
+    public static Stubs.StaticFileServer Serve(string folder)
+    {
+        var server = new Stubs.StaticFileServer(folder, "/example-user/boplcosmetics/main/", "/gh/example-user/boplcosmetics@main/");
+        System.Environment.SetEnvironmentVariable("BOPL_WEB_BASE", server.BaseAddress);
+        return server;
+    }
+
     public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
 
     /// <summary>Runs frames a few milliseconds apart until a new log line holds the text; false after some seconds.</summary>
