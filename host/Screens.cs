@@ -41,6 +41,23 @@ public static class Screens
 
     public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
 
+    /// <summary>A left click at a screen point (bottom left origin), as the Input System and IMGUI see it.</summary>
+    public static void Click(Vector2 at)
+    {
+        UnityEngine.InputSystem.Mouse.current.position.Value = at;
+        UnityEngine.InputSystem.Mouse.current.leftButton.Press();
+        Engine.PendingEvents.Add(new Event { type = EventType.MouseDown, button = 0, mousePosition = new Vector2(at.x, Screen.height - at.y) });
+        Frames(1);
+    }
+
+    /// <summary>The middle of a UI rectangle on the screen.</summary>
+    public static Vector2 Middle(RectTransform rect)
+    {
+        var corners = new Vector3[4];
+        rect.GetWorldCorners(corners);
+        return (corners[0] + corners[2]) / 2;
+    }
+
     /// <summary>Runs frames a few milliseconds apart until a new log line holds the text; false after some seconds.</summary>
     public static bool FramesUntil(string text, int seconds = 10)
     {
