@@ -50,6 +50,9 @@ public static class Screens
         Frames(1);
     }
 
+    /// <summary>The middle pixel of a sprite's top row.</summary>
+    public static Color32 TopMiddle(Sprite s) { var p = s.texture.GetPixels32(); return p[p.Length - s.texture.width / 2]; }
+
     /// <summary>The middle of a UI rectangle on the screen.</summary>
     public static Vector2 Middle(RectTransform rect)
     {
@@ -163,6 +166,7 @@ public static class Screens
         }
         if (online) new GameObject("Handler").AddComponent<CharacterSelectHandler_online>().characterSelectBox = result[0];
         else new GameObject("Handler").AddComponent<CharacterSelectHandler>().characterSelectBoxes = result;
+        Frames(40);   // the plug-in looks for a lobby every half second
         return result;
     }
 
