@@ -135,6 +135,7 @@ public static class Screens
         SceneManager.LoadScene("CharacterSelect");
         GameSession.inMenus = true;
         GameLobby.isOnlineGame = online;
+        new GameObject("Main Camera").AddComponent<Camera>();   // every scene is drawn through a camera
         Transform canvas = NewCanvas().transform;
         var result = new CharacterSelectBox[online ? 1 : boxes];
         var teams = new Teams { teamColors = new[] { new TeamColor { fill = new Color(0.9f, 0.3f, 0.3f), border = new Color(0.5f, 0.1f, 0.1f) }, new TeamColor { fill = new Color(0.3f, 0.3f, 0.9f), border = new Color(0.1f, 0.1f, 0.5f) } } };
