@@ -49,7 +49,7 @@ namespace BoplCosmetics
         private static bool dirty;
         private static float nextSave;
 
-        private static string Folder => Path.Combine(Path.Combine(BepInEx.Paths.CachePath, "BoplCosmetics"), "slime-pictures");
+        internal static string Folder => Path.Combine(Path.Combine(BepInEx.Paths.CachePath, "BoplCosmetics"), "slime-pictures");
 
         // A colour seen in the lobby, painted ahead at the next tick.
         internal static void SawLobbyColor(string color)
