@@ -165,10 +165,37 @@ public static class Screens
             color.Activate();
             result[i] = box;
         }
-        if (online) new GameObject("Handler").AddComponent<CharacterSelectHandler_online>().characterSelectBox = result[0];
+        if (online)
+        {
+            var handler = new GameObject("Handler").AddComponent<CharacterSelectHandler_online>();
+            handler.characterSelectBox = result[0];
+            // The game's online select shows a box for each other member, named here after the member's id.
+            var others = OtherMembers();
+            handler.networkPlayerBoxes = new CSBox_online[others.Count];
+            for (int i = 0; i < others.Count; i++)
+            {
+                var box = Child<CSBox_online>(canvas, "Member " + others[i], new Vector2(-200 + 400 * i, 0), new Vector2(300, 600));
+                box.isVisible = true;
+                box.connectedPlayer = new NetworkPlayer { id = others[i] };
+                var image = Child<Image>(box.transform, "Character " + others[i], new Vector2(0, 150), new Vector2(128, 96));
+                image.sprite = Body();
+                image.material = PlayerColors[(i + 1) % PlayerColors.Count];
+                box.characters = new[] { image };
+                handler.networkPlayerBoxes[i] = box;
+            }
+        }
         else new GameObject("Handler").AddComponent<CharacterSelectHandler>().characterSelectBoxes = result;
         Frames(40);   // the plug-in looks for a lobby every half second
         return result;
+    }
+
+    /// <summary>The current Steam lobby's members other than the signed-in user, in join order.</summary>
+    static List<ulong> OtherMembers()
+    {
+        var ids = new List<ulong>();
+        if (SteamManager.instance != null)
+            foreach (var m in SteamManager.instance.currentLobby.Members) if (m.Id.Value != SteamClient.SteamId.Value) ids.Add(m.Id.Value);
+        return ids;
     }
 
     /// <summary>A match: "grass", "snow" or "moon" platforms, and a slime for each player.</summary>
@@ -203,15 +230,19 @@ public static class Screens
         }
         PlayerHandler.Get().PlayerList().Clear();
         var slimes = new List<SlimeController>();
+        var others = GameLobby.isOnlineGame ? OtherMembers() : new List<ulong>();
         for (int i = 1; i <= players; i++)
         {
-            PlayerHandler.Get().PlayerList().Add(new Player { Id = i, IsLocalPlayer = true, steamId = SteamClient.SteamId, Color = PlayerColors[i - 1] });
-            var go = new GameObject("Player" + i);
+            // Online, the players after your own are the other lobby members, named after their id.
+            bool remote = i >= 2 && i - 2 < others.Count;
+            PlayerHandler.Get().PlayerList().Add(new Player { Id = i, IsLocalPlayer = !remote, steamId = remote ? others[i - 2] : SteamClient.SteamId, Color = PlayerColors[i - 1] });
+            string whose = remote ? " " + others[i - 2] : "";
+            var go = new GameObject("Player" + i + whose);
             go.transform.position = new Vector3(-4 + 3 * i, -3, 0);
-            var body = new GameObject("Body").AddComponent<SpriteRenderer>();
+            var body = new GameObject("Body" + whose).AddComponent<SpriteRenderer>();
             body.transform.SetParent(go.transform, false);
             body.sprite = Body(); body.sharedMaterial = PlayerColors[i - 1];
-            var bow = new GameObject("Bow").AddComponent<SpriteRenderer>();
+            var bow = new GameObject("Bow" + whose).AddComponent<SpriteRenderer>();
             bow.transform.SetParent(go.transform, false);
             bow.sprite = Bow(); bow.sharedMaterial = PlayerColors[i - 1];
             bow.gameObject.AddComponent<BowTransform>();
