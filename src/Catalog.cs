@@ -42,7 +42,7 @@ namespace BoplCosmetics
         public const int Format = 1;
         /// <summary>
         /// Size limits in bytes: a list over 512 KiB or a picture over 1 MiB counts as a failed
-        /// download from that source.
+        /// download from that source, as does a list that isn't JSON.
         /// </summary>
         private const int MaxListBytes = 512 * 1024;
         private const int MaxPictureBytes = 1024 * 1024;
@@ -108,8 +108,8 @@ namespace BoplCosmetics
         {
             var entries = new List<Entry>();
             JObject document;
-            // Malformed JSON ends parsing with a single problem and no entries, which Load then
-            // treats as a list with no pictures to fetch.
+            // Malformed JSON ends parsing with a single problem and no entries; a download that
+            // isn't JSON never gets here, as Load counts it as a failed one.
             try { document = JObject.Parse(json); }
             catch (Exception ex) { problems.Add("the list isn't valid JSON: " + ex.Message); return entries; }
 
@@ -381,9 +381,9 @@ namespace BoplCosmetics
                         yield return request.SendWebRequest();
                         var text = request.result == UnityWebRequest.Result.Success ? request.downloadHandler.data : null;
                         // The size limit applies to the raw bytes; the handler's decoded text is
-                        // what gets kept.
-                        if (text != null && text.Length > 0 && text.Length <= MaxListBytes) { fresh = request.downloadHandler.text; from = i; }
-                        else errors.Add(new Uri(Sources[i]).Host + ": " + (request.error ?? "empty or too big"));
+                        // what gets kept. A reply that isn't JSON, such as a login page, is no list.
+                        if (text != null && text.Length > 0 && text.Length <= MaxListBytes && IsJson(request.downloadHandler.text)) { fresh = request.downloadHandler.text; from = i; }
+                        else errors.Add(new Uri(Sources[i]).Host + ": " + (request.error ?? "empty, too big or not JSON"));
                     }
                 }
 
@@ -442,8 +442,8 @@ namespace BoplCosmetics
                         else { failed++; Plugin.Log?.LogWarning("Couldn't download the picture " + file + " (" + pictureError + "); using the copy from last time if there is one."); }
                     }
 
-                    // Skipped when the list yields no entries, for example when it isn't valid
-                    // JSON, so a broken list can't delete every saved picture and tag.
+                    // Skipped when the list yields no entries, for example when its format is
+                    // newer, so such a list can't delete every saved picture and tag.
                     if (entries.Count > 0) ForgetUnlisted(files, tags);
                     SaveTags(tags);
                     Plugin.Log?.LogInfo("Online cosmetics pictures: " + downloaded + " downloaded, " + unchanged + " unchanged" + (failed > 0 ? ", " + failed + " not reached" : "") + ".");
@@ -602,6 +602,8 @@ namespace BoplCosmetics
         /// Requires more than 8 bytes and checks that the first four match fixed signature values;
         /// the rest of the data isn't examined, and null counts as no picture.
         /// </summary>
+        private static bool IsJson(string text) { try { JObject.Parse(text); return true; } catch (Exception) { return false; } }
+
         internal static bool IsPng(byte[] bytes) { return bytes != null && bytes.Length > 8 && bytes[0] == 137 && bytes[1] == 80 && bytes[2] == 78 && bytes[3] == 71; }
 
         /// Saved under the mod's cache folder, by its path within the repository.
