@@ -598,12 +598,12 @@ namespace BoplCosmetics
             catch (Exception ex) { Plugin.Log?.LogWarning("Couldn't tidy the saved cosmetics pictures: " + ex.Message); }
         }
 
+        private static bool IsJson(string text) { try { JObject.Parse(text); return true; } catch (Exception) { return false; } }
+
         /// <summary>
         /// Requires more than 8 bytes and checks that the first four match fixed signature values;
         /// the rest of the data isn't examined, and null counts as no picture.
         /// </summary>
-        private static bool IsJson(string text) { try { JObject.Parse(text); return true; } catch (Exception) { return false; } }
-
         internal static bool IsPng(byte[] bytes) { return bytes != null && bytes.Length > 8 && bytes[0] == 137 && bytes[1] == 80 && bytes[2] == 78 && bytes[3] == 71; }
 
         /// Saved under the mod's cache folder, by its path within the repository.
