@@ -61,7 +61,7 @@ namespace BoplCosmetics
         }
 
         /// <summary>The release of this plugin.</summary>
-        public static string Version => "1.20.2";
+        public static string Version => Plugin.Version;
 
         /// <summary>
         /// Lets callers skip both lookups when no add-on has registered anything.

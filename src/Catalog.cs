@@ -146,7 +146,7 @@ namespace BoplCosmetics
                     // A personal built-in colour takes its owners from the list; the other built-in colours
                     // are for everyone and can't be listed.
                     var personal = type == ColorType && Cosmetics.IsPersonalBuiltInColor(id);
-                    if (type == ColorType && !personal && (id == "normal" || Array.IndexOf(Cosmetics.BuiltInColors, id) >= 0))
+                    if (type == ColorType && !personal && (id == Cosmetics.NormalColor || Array.IndexOf(Cosmetics.BuiltInColors, id) >= 0))
                     { problems.Add(label + ": that's the name of a built-in colour for everyone; pick another id"); continue; }
                     // A listed map style can't take a built-in one's id.
                     if (type == MapStyleType && PlatformStyles.IsBuiltInId(id))

@@ -234,9 +234,9 @@ internal static partial class Cosmetics
     /// Colours the mod draws itself; they are offered before any list colour, and SetListColors
     /// keeps list entries from reusing their ids.
     /// </summary>
-    public static readonly string[] BuiltInColors = { "rainbow", "norway" };
+    public static readonly string[] BuiltInColors = { RainbowColor, NorwayColor };
     // Built-in colours only the players named for them on the online list may wear.
-    static readonly string[] PersonalBuiltInColors = { "norway" };
+    static readonly string[] PersonalBuiltInColors = { NorwayColor };
     public static bool IsPersonalBuiltInColor(string id)
         => Array.IndexOf(PersonalBuiltInColors, id) >= 0;
     /// <summary>
@@ -346,11 +346,11 @@ internal static partial class Cosmetics
         Load(localHats, slotHats, id => string.IsNullOrEmpty(id) ? NoHat : id.ToLowerInvariant(), NoHat);
 
         // Glasses - box by box like the hats.
-        yourGlasses = config.Bind("Cosmetics", "Glasses", "none",
+        yourGlasses = config.Bind("Cosmetics", "Glasses", NoGlasses,
             "Your glasses: none, or a pair of yours from the online list (worn on the eyes, besides a hat). Easiest to change in the lobby: they're in the hat grid, after the hats. Looks only.");
         localGlasses = config.Bind("Cosmetics", "LocalGlasses", "",
             "Local games: the glasses of each lobby box from left to right, separated by commas. Set in the lobby's hat grid.");
-        Load(localGlasses, slotGlasses, id => string.IsNullOrEmpty(id) ? "none" : id.ToLowerInvariant(), "none");
+        Load(localGlasses, slotGlasses, id => string.IsNullOrEmpty(id) ? NoGlasses : id.ToLowerInvariant(), NoGlasses);
 
         // The slime's colour: yours and, per box, localColors.
         yourColor = config.Bind("Cosmetics", "Color", NormalColor,

@@ -30,9 +30,9 @@ internal static class CosmeticsSync
 	/// </summary>
 	private static float nextCheck;
 
-	private static readonly Field hats = new Field("bopl_tweaks_hat");
-	private static readonly Field colors = new Field("bopl_cosmetics_color");
-	private static readonly Field eyewear = new Field("bopl_cosmetics_glasses");
+	private static readonly Field hats = new Field(Cosmetics.MemberDataKey);
+	private static readonly Field colors = new Field(Cosmetics.ColorMemberDataKey);
+	private static readonly Field eyewear = new Field(Cosmetics.GlassesMemberDataKey);
 	private static readonly Field versions = new Field(VersionMemberDataKey);
 
 	/// <summary>What we last logged for each member, so each change is logged once.</summary>
@@ -74,7 +74,7 @@ internal static class CosmeticsSync
 		Publish(lobby, lobbyId, hats, Cosmetics.LocalOnlineHat);
 		Publish(lobby, lobbyId, colors, Cosmetics.LocalOnlineColor);
 		Publish(lobby, lobbyId, eyewear, Cosmetics.LocalOnlineGlasses);
-		Publish(lobby, lobbyId, versions, "1.20.2");
+		Publish(lobby, lobbyId, versions, Plugin.Version);
 
 		// nextCheck isn't advanced while out of a lobby, so the pass runs on the first tick inside
 		// one once the last second is up.
@@ -148,16 +148,16 @@ internal static class CosmeticsSync
 
 		// Their hat, as this computer would resolve it.
 		string theirHat;
-		if (string.IsNullOrEmpty(hat) || hat == "none") theirHat = "no hat";
+		if (string.IsNullOrEmpty(hat) || hat == Cosmetics.NoHat) theirHat = "no hat";
 		else if (Cosmetics.Find(hat) == null) theirHat = "hat \"" + hat + "\", which isn't in this computer's hat list (yet), so it doesn't show";
-		else if (Cosmetics.Allowed(hat, steamId) == "none") theirHat = "hat \"" + hat + "\", which isn't theirs, so it doesn't show";
+		else if (Cosmetics.Allowed(hat, steamId) == Cosmetics.NoHat) theirHat = "hat \"" + hat + "\", which isn't theirs, so it doesn't show";
 		else theirHat = "the " + Cosmetics.DisplayName(hat);
 
 		// No glasses add nothing to the line.
-		if (!string.IsNullOrEmpty(glasses) && glasses != "none")
+		if (!string.IsNullOrEmpty(glasses) && glasses != Cosmetics.NoGlasses)
 		{
 			if (Cosmetics.FindGlasses(glasses) == null) theirHat += ", and glasses \"" + glasses + "\", which aren't in this computer's list (yet), so they don't show";
-			else if (Cosmetics.AllowedGlasses(glasses, steamId) == "none") theirHat += ", and glasses \"" + glasses + "\", which aren't theirs, so they don't show";
+			else if (Cosmetics.AllowedGlasses(glasses, steamId) == Cosmetics.NoGlasses) theirHat += ", and glasses \"" + glasses + "\", which aren't theirs, so they don't show";
 			else theirHat += " and the " + Cosmetics.GlassesName(glasses);
 		}
 
@@ -165,9 +165,9 @@ internal static class CosmeticsSync
 		string theirColor = Cosmetics.NormalizeColor(color);
 		// For a colour other than empty or "normal", NormalizeColor returning "normal" marks it as
 		// unrecognised, and AllowedColor returning "normal" marks it as not theirs.
-		if (string.IsNullOrEmpty(color) || string.Equals(color, "normal", StringComparison.OrdinalIgnoreCase)) tail = ".";
-		else if (theirColor == "normal") tail = "; colour \"" + color + "\", which isn't in this computer's list (yet), so it doesn't show.";
-		else if (Cosmetics.AllowedColor(theirColor, steamId) == "normal") tail = "; colour \"" + color + "\", which isn't theirs, so it doesn't show.";
+		if (string.IsNullOrEmpty(color) || string.Equals(color, Cosmetics.NormalColor, StringComparison.OrdinalIgnoreCase)) tail = ".";
+		else if (theirColor == Cosmetics.NormalColor) tail = "; colour \"" + color + "\", which isn't in this computer's list (yet), so it doesn't show.";
+		else if (Cosmetics.AllowedColor(theirColor, steamId) == Cosmetics.NormalColor) tail = "; colour \"" + color + "\", which isn't theirs, so it doesn't show.";
 		else tail = "; " + Cosmetics.ColorName(theirColor) + ".";
 
 		return mod + "; wears " + theirHat + tail;

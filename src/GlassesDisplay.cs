@@ -261,7 +261,7 @@ namespace BoplCosmetics
                         && body.color.a > 0.01f
                         && TryEyes(sprite, out backEye, out frontEye, out handPlaced)
                         && (!boardPicture || (Mathf.Abs(EyeTilt(backEye, frontEye)
-                            - 8.3f) <= 45f
+                            - HatDisplay.StandingEyeTilt) <= 45f
                             && !HatDisplay.HiddenOnBoard(sprite)
                             && !HatDisplay.FillsScreen(body)));
             Vector2 bottomMiddle = default;
@@ -507,7 +507,7 @@ namespace BoplCosmetics
             view.PlacedAt = -1f;
 
             Cosmetics.Glasses glasses = Cosmetics.GlassesOfPlayer(player);
-            string look = glasses != null ? glasses.Id : "none";
+            string look = glasses != null ? glasses.Id : Cosmetics.NoGlasses;
             // The look is recorded per player number, "none" included. A line is logged only when
             // the look changes to a pair of glasses.
             if (!logged.TryGetValue(slime.playerNumber, out string shown) || shown != look)

@@ -221,7 +221,7 @@ namespace BoplCosmetics
             view.CatalogVersion = Cosmetics.CatalogVersion;
 
             var hat = Cosmetics.HatOfPlayer(player);
-            string wearing = hat != null ? hat.Id : "none";
+            string wearing = hat != null ? hat.Id : Cosmetics.NoHat;
             // Logs only when this player number's hat differs from the last one logged for it.
             if (!loggedHats.TryGetValue(slime.playerNumber, out var seen) || seen != wearing)
             {

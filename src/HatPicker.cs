@@ -90,7 +90,7 @@ namespace BoplCosmetics
         /// first, so glasses cells never reach the "none" result.
         /// </summary>
         static string ChoiceId(BoxUi ui, int choice) =>
-            choice > 0 && choice <= ui.Choices.Count ? ui.Choices[choice - 1].Id : "none";
+            choice > 0 && choice <= ui.Choices.Count ? ui.Choices[choice - 1].Id : Cosmetics.NoHat;
 
         /// <summary>
         /// Reverse of ChoiceId for hats: returns the worn hat's cell (its list index plus one). An
@@ -323,7 +323,7 @@ namespace BoplCosmetics
             {
                 // Picking the glasses already worn takes them off.
                 bool wornNow = Cosmetics.GlassesOfBox(ui.Box) == glasses.Id;
-                Cosmetics.SetGlassesOfBox(ui.Box, wornNow ? "none" : glasses.Id);
+                Cosmetics.SetGlassesOfBox(ui.Box, wornNow ? Cosmetics.NoGlasses : glasses.Id);
                 Close(ui, true, false);
                 if (ui.ColorRow != null && ui.ColorRow.wobbleAnimation != null)
                     ui.ColorRow.wobbleAnimation.PlayWobbleAnimation();

@@ -43,9 +43,9 @@ namespace BoplCosmetics
             {
                 if (pic.Image == null || pic.Player == null || !pic.Image.isActiveAndEnabled) continue;
                 Cosmetics.Glasses glasses = Cosmetics.GlassesOfPlayer(pic.Player);
-                GlassesDisplay.ShowOnImage(pic.Image, glasses != null ? glasses.Id : "none", null, true);
+                GlassesDisplay.ShowOnImage(pic.Image, glasses != null ? glasses.Id : Cosmetics.NoGlasses, null, true);
                 Cosmetics.Hat hat = Cosmetics.HatOfPlayer(pic.Player);
-                HatDisplay.ShowOnImage(pic.Image, hat != null ? hat.Id : "none", null, true);
+                HatDisplay.ShowOnImage(pic.Image, hat != null ? hat.Id : Cosmetics.NoHat, null, true);
             }
         }
 

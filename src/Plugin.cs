@@ -18,8 +18,8 @@ namespace BoplCosmetics
 {
     [BepInPlugin(Guid, Name, Version)]
     // Optional: without Bopl Menu there's no switch, and an old Bopl Tweaks turns this mod off.
-    [BepInDependency("com.bopltweaks", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.boplmenu", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(TweaksLink.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(MenuLink.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.boplcosmetics";
@@ -40,7 +40,7 @@ namespace BoplCosmetics
             Cosmetics.Shown = ShowEntry.Value;
 
             // A Bopl Tweaks that still has its own hats built in: this mod stays off.
-            if (Chainloader.PluginInfos.TryGetValue("com.bopltweaks", out PluginInfo tweaks)
+            if (Chainloader.PluginInfos.TryGetValue(TweaksLink.Guid, out PluginInfo tweaks)
                 && tweaks.Metadata.Version < TweaksLink.FirstVersionWithoutHats)
             {
                 // Returning here skips the patches, the runner and the menu link, so none of the

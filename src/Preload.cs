@@ -56,7 +56,7 @@ namespace BoplCosmetics
         {
             // Gathered here and used by the next Tick in a lobby; outside a lobby, Tick discards
             // them.
-            if (color != null && color != "normal") lobbyColors.Add(color);
+            if (color != null && color != Cosmetics.NormalColor) lobbyColors.Add(color);
         }
 
         // A picture about to be painted gets its pixels written down, together with the
@@ -207,7 +207,7 @@ namespace BoplCosmetics
             // Keyed by NormalizeColor's result, so inputs it maps to the same key are added once,
             // and "normal" is never added.
             string key = Cosmetics.NormalizeColor(color);
-            if (key != "normal" && !wanted.Contains(key)) wanted.Add(key);
+            if (key != Cosmetics.NormalColor && !wanted.Contains(key)) wanted.Add(key);
         }
 
         private static SpritePixels.Picture ReadPicture(Entry e, string path)

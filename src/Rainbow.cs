@@ -270,10 +270,10 @@ namespace BoplCosmetics
         {
             // A null sprite or colour has nothing to paint, and players in "normal" get no
             // overlay.
-            if (sprite == null || color == null || color == "normal") return null;
+            if (sprite == null || color == null || color == Cosmetics.NormalColor) return null;
             // The rainbow has no part paints: every part of a rainbow player shares the body's
             // copies, and Paint forces the body too.
-            if (color == "rainbow") part = Part.Body;
+            if (color == Cosmetics.RainbowColor) part = Part.Body;
             return Painted(sprite, FrameOf(color, part), part);
         }
 
@@ -447,7 +447,7 @@ namespace BoplCosmetics
             // settled before any job starts; the pixels themselves aren't used here.
             bool listPicture = listed != null && listed.TryGetPixels(frame, out asImages, out asW, out asH);
             // “rainbow” and “norway” aren't on the list.
-            if (listed == null && name != "rainbow" && name != "norway" || listed != null && !listPicture) { copies[pic.Key] = null; return; }
+            if (listed == null && name != Cosmetics.RainbowColor && name != Cosmetics.NorwayColor || listed != null && !listPicture) { copies[pic.Key] = null; return; }
             bool lying = LyingLeftPictures.Contains(pic.Name);
             var job = new PaintJob { Key = key, Pic = pic, Color = color, Part = part };
             // Filed before the work is queued, so a second call meanwhile sees the job and
@@ -562,7 +562,7 @@ namespace BoplCosmetics
         internal static Color32[] Paint(Color32[] pixels, int width, int height)
         {
             // The rainbow body paint, with the picture upright.
-            return Paint(pixels, width, height, "rainbow", Part.Body);
+            return Paint(pixels, width, height, Cosmetics.RainbowColor, Part.Body);
         }
 
         internal static Color32[] Paint(Color32[] pixels, int width, int height, string color, Part part = Part.Body)
@@ -587,7 +587,7 @@ namespace BoplCosmetics
                 color = color.Substring(0, at);
             }
 
-            if (color == "rainbow") part = Part.Body;
+            if (color == Cosmetics.RainbowColor) part = Part.Body;
             // For a bow, LoadedArrow.Find marks the arrow's pixels: they are left out of the green
             // bounds below and painted in the arrow colour.
             bool[] arrow = part == Part.Bow ? LoadedArrow.Find(pixels, width, height) : null;
@@ -616,12 +616,12 @@ namespace BoplCosmetics
                 arrow = null;
                 maxY = height - 1; minY = 0; minX = 0; maxX = width - 1;
             }
-            bool norway = color == "norway";
+            bool norway = color == Cosmetics.NorwayColor;
             Color32[] picture = null;
             int pictureWidth = 0, pictureHeight = 0;
             // A list colour needs its pixels for this frame; a missing colour or frame makes the
             // whole paint null.
-            if (color != "rainbow" && !norway)
+            if (color != Cosmetics.RainbowColor && !norway)
             {
                 Cosmetics.ListColor named = Cosmetics.FindColor(color);
                 if (named == null || !named.TryGetPixels(frame, out picture, out pictureWidth, out pictureHeight)) return null;
@@ -951,7 +951,7 @@ namespace BoplCosmetics
             // Reported to Preload before the null check, so the colour counts even without an
             // Image.
             Preload.SawLobbyColor(Cosmetics.NormalizeColor(color));
-            bool colored = Cosmetics.NormalizeColor(color) != "normal";
+            bool colored = Cosmetics.NormalizeColor(color) != Cosmetics.NormalColor;
             if (body == null) return;
             int id = body.GetInstanceID();
             ImagePaint entry;
@@ -1125,7 +1125,7 @@ namespace BoplCosmetics
                 {
                     string color = Cosmetics.ColorOfPlayer(player);
                     // Players that are null, have no material, or wear "normal" are left out.
-                    if (player == null || player.Color == null || color == "normal") continue;
+                    if (player == null || player.Color == null || color == Cosmetics.NormalColor) continue;
                     found.Add(new KeyValuePair<Material, string>(player.Color, color));
                     // Outside the menus each player id is logged once; OnMenus clears the set.
                     if (!GameSession.inMenus && logged.Add(player.Id))
@@ -1313,7 +1313,7 @@ namespace BoplCosmetics
         {
             // Only names on the list: "normal", "rainbow" and "norway" are ruled out before
             // FindColor is asked.
-            return color != null && color != "normal" && color != "rainbow" && color != "norway" && Cosmetics.FindColor(color) != null;
+            return color != null && color != Cosmetics.NormalColor && color != Cosmetics.RainbowColor && color != Cosmetics.NorwayColor && Cosmetics.FindColor(color) != null;
         }
 
         /// <summary>Draws a list colour through an add-on material on the source's own sprite, when the add-ons can.</summary>
@@ -1498,12 +1498,12 @@ namespace BoplCosmetics
             // Rainbow uses the top of the band (hue 0), norway the flag's red, and a list colour
             // the main colour of its first frame, remembered under "name@0", the key Paint uses
             // for the same colour's arrow.
-            if (color == "rainbow")
+            if (color == Cosmetics.RainbowColor)
             {
                 main = Band(0f);
                 return true;
             }
-            if (color == "norway")
+            if (color == Cosmetics.NorwayColor)
             {
                 main = FlagRed;
                 return true;
