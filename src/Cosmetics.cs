@@ -312,11 +312,11 @@ internal static partial class Cosmetics
     {
         // Normalizing first maps any letter case to the canonical id and unknown ids to normal:
         // "RAINBOW" becomes "rainbow" and then goes through CanWearBuiltIn.
-        var id2 = NormalizeColor(id);
-        if (id2 == NormalColor) return id2;
-        if (IsBuiltInColor(id2))
-            return CanWearBuiltIn(id2, steamId) ? id2 : NormalColor;
-        var c = FindColor(id2);
+        var canonical = NormalizeColor(id);
+        if (canonical == NormalColor) return canonical;
+        if (IsBuiltInColor(canonical))
+            return CanWearBuiltIn(canonical, steamId) ? canonical : NormalColor;
+        var c = FindColor(canonical);
         // A list colour is wearable when its owner set is null or holds the Steam id; otherwise
         // the result is normal.
         return c != null && c.CanWear(steamId) ? c.Id : NormalColor;
@@ -336,8 +336,8 @@ internal static partial class Cosmetics
             // A carried-over hat is kept only if Find recognises it, and is stored in its
             // canonical spelling; the local boxes string is copied as it is and parsed by Load
             // below.
-            if (carriedOver.TryGetValue("Hat", out var yh) && Find(yh) != null) yourHat.Value = Normalize(yh);
-            if (carriedOver.TryGetValue("LocalHats", out var lh) && !string.IsNullOrEmpty(lh)) localHats.Value = lh;
+            if (carriedOver.TryGetValue("Hat", out var hat) && Find(hat) != null) yourHat.Value = Normalize(hat);
+            if (carriedOver.TryGetValue("LocalHats", out var boxes) && !string.IsNullOrEmpty(boxes)) localHats.Value = boxes;
             Plugin.Log?.LogInfo("Took your hats over from Bopl Tweaks' settings: " + LocalOnlineHat
                                 + (string.IsNullOrEmpty(localHats.Value) ? "" : "; local boxes " + localHats.Value) + ".");
         }
@@ -443,9 +443,9 @@ internal static partial class Cosmetics
     // A colour's name to show: built-in colours by their own names, list colours by their names, else the id.
     public static string ColorName(string id)
     {
-        var id2 = NormalizeColor(id);
+        var canonical = NormalizeColor(id);
         // Only norway gets its own display text; rainbow and normal show as their ids.
-        switch (id2)
+        switch (canonical)
         {
             case RainbowColor: return RainbowColor;
             case NorwayColor: return "the Norwegian flag";
@@ -453,7 +453,7 @@ internal static partial class Cosmetics
         }
         // NormalizeColor has already mapped unknown ids to normal, so this is a list colour; the
         // id is shown if its Name is null.
-        return FindColor(id2)?.Name ?? id2;
+        return FindColor(canonical)?.Name ?? canonical;
     }
 
     public static string LocalOnlineColor => AllowedColor(yourColor?.Value, LocalSteamId);
@@ -547,7 +547,7 @@ internal static partial class Cosmetics
         /// Reads Sprite first so the load fills the bottom edge; it stays null if the picture
         /// failed to load.
         /// </summary>
-        public float[] Bottom { get { var s = Sprite; return bottom; } }
+        public float[] Bottom { get { _ = Sprite; return bottom; } }
         public Sprite Sprite
         {
             get
@@ -582,8 +582,7 @@ internal static partial class Cosmetics
                 if (!loaded)
                 {
                     loaded = true;
-                    float[] bottom;
-                    sprite = SpriteFromPng(Picture, Id, out bottom);
+                    sprite = SpriteFromPng(Picture, Id, out _);
                 }
                 return sprite;
             }

@@ -176,11 +176,11 @@ namespace BoplCosmetics
                 // Measured at the hat's place before any sink, using the body's own pivot and
                 // flip. This makes it comparable with RestSunk, which was measured the same way on
                 // the standing frame.
-                var running2 = Sunk(kind.Bottom, Mathf.RoundToInt(idleSprite.rect.width),
+                var runningSunk = Sunk(kind.Bottom, Mathf.RoundToInt(idleSprite.rect.width),
                     Mathf.RoundToInt(idleSprite.rect.height), bottomMiddle, width, height,
                     worldTilt, body.flipX, shape.Tops, shape.TopsOffset, piv, ppu);
-                if (running2.HasValue && view.RestSunk.HasValue)
-                    down = view.RestSunk.Value - running2.Value;
+                if (runningSunk.HasValue && view.RestSunk.HasValue)
+                    down = view.RestSunk.Value - runningSunk.Value;
                 bottomMiddle.y -= view.Run * down;
             }
 

@@ -79,17 +79,17 @@ namespace BoplCosmetics
         {
             // Pixels run row by row from the bottom, at index y * width + x. body labels each
             // 4-connected opaque region (alpha 128 or more) as 1, 2 and so on, and the largest
-            // becomes the body. gap serves only as Fill's stack.
+            // becomes the body. stack serves only as Fill's working stack.
             int pixelCount = width * height;
             int[] body = new int[pixelCount];
-            int[] gap = new int[pixelCount];
-            int bodyId = 0, bodyPart = 0, found = 0;
+            int[] stack = new int[pixelCount];
+            int bodyId = 0, bodySize = 0, regions = 0;
             for (int p = 0; p < pixelCount; p++)
             {
                 if (body[p] != 0 || pixels[p].a < 128) continue;
-                found++;
-                int size = Fill(p, found, body, gap, width, height, (j) => pixels[j].a >= 128);
-                if (size > bodyPart) { bodyPart = size; bodyId = found; }
+                regions++;
+                int size = Fill(p, regions, body, stack, width, height, (j) => pixels[j].a >= 128);
+                if (size > bodySize) { bodySize = size; bodyId = regions; }
             }
             // No opaque pixel at all.
             if (bodyId == 0) return null;
@@ -110,19 +110,19 @@ namespace BoplCosmetics
 
             /* The eyes: patches of white inside the body. */
             int[] parts = new int[pixelCount];
-            var found2 = new List<int>();
+            var eyeSizes = new List<int>();
             for (int p = 0; p < pixelCount; p++)
             {
-                // Eye patches are labelled 1, 2 and so on in parts, and found2 holds each patch's
+                // Eye patches are labelled 1, 2 and so on in parts, and eyeSizes holds each patch's
                 // size at index label - 1. Only white pixels of the body region count.
                 if (parts[p] != 0 || body[p] != bodyId || !IsEyeWhite(pixels[p])) continue;
-                found2.Add(Fill(p, found2.Count + 1, parts, gap, width, height,
+                eyeSizes.Add(Fill(p, eyeSizes.Count + 1, parts, stack, width, height,
                     (j) => body[j] == bodyId && IsEyeWhite(pixels[j])));
             }
-            var boxes = new int[found2.Count * 4];
-            var sumX = new float[found2.Count];
-            var sumY = new float[found2.Count];
-            for (int part = 0; part < found2.Count; part++)
+            var boxes = new int[eyeSizes.Count * 4];
+            var sumX = new float[eyeSizes.Count];
+            var sumY = new float[eyeSizes.Count];
+            for (int part = 0; part < eyeSizes.Count; part++)
             {
                 // Boxes start inverted (minimum at width or height, maximum at -1), so the first
                 // pixel of a patch sets them.
@@ -142,14 +142,14 @@ namespace BoplCosmetics
             // A RectInt built from inclusive minimum and maximum: a patch from x 10 to 14 is 5
             // wide, and its xMax is 15.
             var rects = new List<RectInt>();
-            for (int part = 0; part < found2.Count; part++)
+            for (int part = 0; part < eyeSizes.Count; part++)
                 rects.Add(new RectInt(boxes[part * 4], boxes[part * 4 + 2],
                     boxes[part * 4 + 1] - boxes[part * 4] + 1, boxes[part * 4 + 3] - boxes[part * 4 + 2] + 1));
 
             // Sizes are compared against the biggest patch, so tiny specks of white don't count as
             // eyes.
             int biggestFound = 0;
-            foreach (var s in found2) biggestFound = System.Math.Max(biggestFound, s);
+            foreach (var s in eyeSizes) biggestFound = System.Math.Max(biggestFound, s);
             int first = -1, last = -1;
             {
                 for (int part = 0; part < rects.Count; part++)
@@ -159,35 +159,35 @@ namespace BoplCosmetics
 
                     /* The two biggest patches that are big enough, filled enough and roughly
                        eye-shaped. */
-                    if (found2[part] >= 0.12f * biggestFound && found2[part] >= 0.004f * bodyPart
-                        && (float)found2[part] / (rect.width * rect.height) >= 0.3f
+                    if (eyeSizes[part] >= 0.12f * biggestFound && eyeSizes[part] >= 0.004f * bodySize
+                        && (float)eyeSizes[part] / (rect.width * rect.height) >= 0.3f
                         && shape >= 0.15f && shape <= 3f)
                     {
                         // Keeps the two largest patches that pass: first is the biggest, last the
                         // second. If sizes 40, 30 and 10 pass, those are 40 and 30.
-                        if (first < 0 || found2[part] > found2[first]) { last = first; first = part; }
-                        else if (last < 0 || found2[part] > found2[last]) last = part;
+                        if (first < 0 || eyeSizes[part] > eyeSizes[first]) { last = first; first = part; }
+                        else if (last < 0 || eyeSizes[part] > eyeSizes[last]) last = part;
                     }
                 }
 
-                int left2 = int.MaxValue, right2 = int.MinValue, bottom = int.MaxValue, top = int.MinValue;
+                int eyesLeft = int.MaxValue, eyesRight = int.MinValue, bottom = int.MaxValue, top = int.MinValue;
                 // Union box of the two chosen eyes, with xMax and yMax one past their last pixels.
                 // It stays untouched when fewer than two patches passed, which makes span false.
-                if (last >= 0) foreach (var i in new[] { first, last }) { var r = rects[i]; left2 = System.Math.Min(left2, r.xMin); right2 = System.Math.Max(right2, r.xMax); bottom = System.Math.Min(bottom, r.yMin); top = System.Math.Max(top, r.yMax); }
-                var span = right2 > left2;
+                if (last >= 0) foreach (var i in new[] { first, last }) { var r = rects[i]; eyesLeft = System.Math.Min(eyesLeft, r.xMin); eyesRight = System.Math.Max(eyesRight, r.xMax); bottom = System.Math.Min(bottom, r.yMin); top = System.Math.Max(top, r.yMax); }
+                var span = eyesRight > eyesLeft;
 
                 /* The head's middle is between the two eyes when both show, otherwise the middle of
                    the whole body; its top is the highest column near that middle. */
                 float middle = span
-                    ? (left2 + right2) / 2f
+                    ? (eyesLeft + eyesRight) / 2f
                     : (left + right) / 2f;
                 // Half-width of the window searched for the top: 15% of the eye span, or 12% of
                 // the body width, and at least 1 pixel. Eyes 40 pixels across give 6, so columns
                 // mid - 6 to mid + 6 are searched.
-                int eye = System.Math.Max(1, Mathf.RoundToInt((span ? right2 - left2 : right - left) * (span ? 0.15f : 0.12f)));
+                int halfWindow = System.Math.Max(1, Mathf.RoundToInt((span ? eyesRight - eyesLeft : right - left) * (span ? 0.15f : 0.12f)));
                 int mid = Mathf.RoundToInt(middle);
                 int refTop = -1;
-                for (int x = System.Math.Max(0, mid - eye); x <= System.Math.Min(width - 1, mid + eye); x++)
+                for (int x = System.Math.Max(0, mid - halfWindow); x <= System.Math.Min(width - 1, mid + halfWindow); x++)
                     refTop = System.Math.Max(refTop, tops[x]);
                 // One above the highest pixel, which is its top edge. With eyes, it is kept
                 // between the eyes' top and a quarter of their height above that: eyes with yMin
@@ -202,16 +202,16 @@ namespace BoplCosmetics
                 {
                     // The eye whose centroid lies further left is the back eye; the other is the
                     // front eye.
-                    int eye0 = sumX[first] / found2[first] <= sumX[last] / found2[last] ? first : last;
-                    int eye1 = eye0 == first ? last : first;
+                    int back = sumX[first] / eyeSizes[first] <= sumX[last] / eyeSizes[last] ? first : last;
+                    int front = back == first ? last : first;
                     // Adding 0.5 puts the centroids on pixel centres rather than corners.
-                    backEye = new Vector2(sumX[eye0] / found2[eye0] + 0.5f, sumY[eye0] / found2[eye0] + 0.5f);
-                    frontEye = new Vector2(sumX[eye1] / found2[eye1] + 0.5f, sumY[eye1] / found2[eye1] + 0.5f);
+                    backEye = new Vector2(sumX[back] / eyeSizes[back] + 0.5f, sumY[back] / eyeSizes[back] + 0.5f);
+                    frontEye = new Vector2(sumX[front] / eyeSizes[front] + 0.5f, sumY[front] / eyeSizes[front] + 0.5f);
                     // In degrees: 0 when the eyes are level, positive when the front eye is
                     // higher.
                     angle = Mathf.Atan2(
-                        (sumY[eye1] / found2[eye1] - sumY[eye0] / found2[eye0]),
-                        (sumX[eye1] / found2[eye1] - sumX[eye0] / found2[eye0])) * Mathf.Rad2Deg;
+                        (sumY[front] / eyeSizes[front] - sumY[back] / eyeSizes[back]),
+                        (sumX[front] / eyeSizes[front] - sumX[back] / eyeSizes[back])) * Mathf.Rad2Deg;
                     round = true;
                     foreach (var i in new[] { first, last })
                     {
@@ -224,7 +224,7 @@ namespace BoplCosmetics
                 return new Shape
                 {
                     Left = left, Right = right, X = middle, Top = start,
-                    Eyes = span, EyeSpan = span ? right2 - left2 : 0f,
+                    Eyes = span, EyeSpan = span ? eyesRight - eyesLeft : 0f,
                     Tops = tops,
                     EyeTilt = angle, RoundEyes = round,
                     BackEye = backEye, FrontEye = frontEye,

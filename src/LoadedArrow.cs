@@ -113,15 +113,15 @@ static class LoadedArrow
         foreach (int i in others) arrow[i] = InColumn(boxes[i], axis, reach);
 
         // Runs reached from the arrow within a few cells of gap join the arrow.
-        var believed = new int[n];
+        var distance = new int[n];
         // Cells are taken from the front, with arrow cells added at the front at distance 0 and
         // gap cells at the back at distance + 1, so cells at smaller distance are expanded before
         // larger ones.
         var nearer = new LinkedList<int>();
         for (int i = 0; i < n; i++)
         {
-            believed[i] = 7;
-            if (label[i] >= 0 && arrow[label[i]]) { believed[i] = 0; nearer.AddLast(i); }
+            distance[i] = 7;
+            if (label[i] >= 0 && arrow[label[i]]) { distance[i] = 0; nearer.AddLast(i); }
         }
         while (nearer.Count > 0)
         {
@@ -139,14 +139,14 @@ static class LoadedArrow
                     // A touched run joins the arrow whole, and entering its cell at distance 0
                     // lets the spread go on through it.
                     arrow[run] = true;
-                    if (believed[q] > 0) { believed[q] = 0; nearer.AddFirst(q); }
+                    if (distance[q] > 0) { distance[q] = 0; nearer.AddFirst(q); }
                 }
-                else if (believed[cell] + 1 < believed[q] && believed[cell] + 1 <= Gap)
+                else if (distance[cell] + 1 < distance[q] && distance[cell] + 1 <= Gap)
                 {
                     // A gap cell at distance 6 still expands, so a run six non-green cells away
                     // joins: the gap cells take 1 to 6, and the run's cell is reached from the
                     // sixth.
-                    believed[q] = believed[cell] + 1;
+                    distance[q] = distance[cell] + 1;
                     nearer.AddLast(q);
                 }
             }
@@ -186,16 +186,16 @@ static class LoadedArrow
         var joins = new bool[sizes.Count];
         for (int i = 0; i < n; i++)
         {
-            int shape = label[i];
+            int run = label[i];
             // Each remaining run other than the largest is checked until one of its cells shows
             // contact.
-            if (shape < 0 || shape == big || arrow[shape] || joins[shape]) continue;
+            if (run < 0 || run == big || arrow[run] || joins[run]) continue;
             int k = Neighbours(i, width, height, near);
             for (int j = 0; j < k; j++)
             {
                 int q = near[j];
                 // Contact means a non-green neighbour within Gap of the transparent border region.
-                if (label[q] < 0 && depth[q] <= Gap) { joins[shape] = true; break; }
+                if (label[q] < 0 && depth[q] <= Gap) { joins[run] = true; break; }
             }
         }
         // A touching run must also fit inside the column band to join.

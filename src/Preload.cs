@@ -66,17 +66,17 @@ namespace BoplCosmetics
             // Load is called to fill entries; it returns true on every path, so only a null
             // picture or null pixels stop here.
             if (pic == null || pic.Pixels == null || !Load()) return;
-            string part0 = part?.ToString();
+            string partName = part?.ToString();
             if (entries.TryGetValue(pic.Key, out Entry known))
             {
                 // A known picture only gains the part; its pixels aren't written again.
                 // HashSet.Add returns false for a duplicate, so dirty is set only when the part is
                 // new.
-                if (part0 != null) dirty |= known.Parts.Add(part0);
+                if (partName != null) dirty |= known.Parts.Add(partName);
                 return;
             }
             Entry entry = new Entry { Key = pic.Key, File = FileFor(pic.Key), Name = pic.Name, Width = pic.Width, Height = pic.Height, Rect = pic.Rect, Offset = pic.Offset, Pivot = pic.Pivot, PixelsPerUnit = pic.PixelsPerUnit };
-            if (part0 != null) entry.Parts.Add(part0);
+            if (partName != null) entry.Parts.Add(partName);
             entries[pic.Key] = entry;
             dirty = true;
             // The entry is in the index before the pool thread has written its file. A read that
@@ -169,10 +169,10 @@ namespace BoplCosmetics
                 Entry entry = toLoad.Dequeue();
                 if (SpritePixels.IsKnown(entry.Key)) { PaintFor(entry, SpritePixels.KnownPicture(entry.Key)); continue; }
                 loading = entry; loadDone = false; loaded = null;
-                Entry e = entry; string path = Path.Combine(Folder, e.File);
+                string path = Path.Combine(Folder, entry.File);
                 ThreadPool.QueueUserWorkItem(_ =>
                 {
-                    try { loaded = ReadPicture(e, path); } catch (Exception) { loaded = null; }
+                    try { loaded = ReadPicture(entry, path); } catch (Exception) { loaded = null; }
                     loadDone = true;
                 });
             }
@@ -187,12 +187,12 @@ namespace BoplCosmetics
                 // Colours found by FindColor get FrameCount frames, except on board pictures;
                 // unknown colours and board pictures get one.
                 int frames = def != null && !Rainbow.IsBoardPicture(entry.Name) ? def.FrameCount : 1;
-                foreach (string part0 in entry.Parts)
+                foreach (string partName in entry.Parts)
                 {
                     Rainbow.Part part;
                     // Part names that don't parse, such as one from a hand-edited index, are
                     // skipped.
-                    if (!Enum.TryParse(part0, out part)) continue;
+                    if (!Enum.TryParse(partName, out part)) continue;
                     Rainbow.PaintAhead(pic, color, part);
                     // Only Body and Bow get every frame: with FrameCount 3 they paint color,
                     // color@1 and color@2, while other parts paint only color.
