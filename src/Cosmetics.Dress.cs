@@ -2,14 +2,7 @@
  * For each column of a picture, finds the lowest row whose pixel is at least half opaque, or -1
  * for a see-through column; row 0 is the bottom.
  */
-using System;
-using Steamworks;
-using HarmonyLib;
-using Steamworks.Data;
 using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.UI;
-using Random = UnityEngine.Random;
 
 namespace BoplCosmetics;
 

@@ -6,9 +6,7 @@
  * null result.
  */
 using System;
-using System.IO;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace BoplCosmetics;
 

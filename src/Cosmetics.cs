@@ -9,12 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using Steamworks;
 
 namespace BoplCosmetics;
 

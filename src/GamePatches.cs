@@ -6,7 +6,6 @@
  * before its first) through the colours the player may pick, and back into the game's own.
  */
 using HarmonyLib;
-using UnityEngine;
 
 namespace BoplCosmetics;
 

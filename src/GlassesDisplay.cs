@@ -8,8 +8,6 @@
  * into a position, turn and scale. Static tables hold picture views by Image instance ID, match
  * views in a weak table, and the last logged look per player number.
  */
-using HarmonyLib;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -10,9 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using BepInEx.Logging;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace BoplCosmetics
 {

@@ -6,14 +6,9 @@
  * standing sprite or the eyes. On board pictures it also applies per-sprite tweaks and turns the
  * hat with the eyes.
  */
-using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using BepInEx.Logging;
-using BoplMenu;
 using UnityEngine;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace BoplCosmetics
 {

@@ -3,10 +3,7 @@
  * that FollowSlime and TrySetUp fill in. Shape is what TryShape measures from a body sprite and
  * every placing step reads. BoardTweak carries the per-picture menu adjustments.
  */
-using System.Runtime.CompilerServices;
-using BepInEx.Logging;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace BoplCosmetics
 {

@@ -6,10 +6,8 @@
  * bounce and the arrows. Step is shared with the Bopl Menu entry and starts the bounce by setting
  * pop, which Update winds down. All state lives in static fields and is kept across scene loads.
  */
-using System;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 

@@ -13,11 +13,8 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
 namespace BoplCosmetics
