@@ -144,7 +144,7 @@ namespace BoplCosmetics
             hat.enabled = true;
 
             var kind = view.Kind;
-            var idleSprite = kind.Sprite;
+            var hatSprite = kind.Sprite;
             var state = slime.getCurrentState();
             bool running = state == SlimeController.State.Running;
             // Easing share per frame: about 0.2 at 60 frames a second, capped at 1. A slow frame
@@ -174,8 +174,8 @@ namespace BoplCosmetics
                 // Measured at the hat's place before any sink, using the body's own pivot and
                 // flip. This makes it comparable with RestSunk, which was measured the same way on
                 // the standing frame.
-                var runningSunk = Sunk(kind.Bottom, Mathf.RoundToInt(idleSprite.rect.width),
-                    Mathf.RoundToInt(idleSprite.rect.height), bottomMiddle, width, height,
+                var runningSunk = Sunk(kind.Bottom, Mathf.RoundToInt(hatSprite.rect.width),
+                    Mathf.RoundToInt(hatSprite.rect.height), bottomMiddle, width, height,
                     worldTilt, body.flipX, shape.Tops, shape.TopsOffset, piv, ppu);
                 if (runningSunk.HasValue && view.RestSunk.HasValue)
                     down = view.RestSunk.Value - runningSunk.Value;
@@ -187,7 +187,7 @@ namespace BoplCosmetics
             rect.localRotation = Quaternion.Euler(0f, 0f, worldTilt);
             // Scale turns the hat sprite's own size into the wanted width. A 64-pixel sprite at
             // 100 pixels per unit is 0.64 units, so a width of 0.32 gives a scale of 0.5.
-            rect.localScale = Vector3.one * (width / (idleSprite.rect.width / idleSprite.pixelsPerUnit));
+            rect.localScale = Vector3.one * (width / (hatSprite.rect.width / hatSprite.pixelsPerUnit));
 
             hat.flipX = body.flipX;
             var color = Color.white;

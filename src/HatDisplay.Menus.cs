@@ -21,7 +21,7 @@ namespace BoplCosmetics
 
         internal static void BeginLobbyFrame()
         {
-            foreach (var part in imageHats.Values) part.Used = false;
+            foreach (var imageHat in imageHats.Values) imageHat.Used = false;
         }
 
         internal static void EndLobbyFrame()
@@ -87,14 +87,14 @@ namespace BoplCosmetics
 
             int bodyId = body.GetInstanceID();
             // A new hat is made when none exists or the old one was destroyed.
-            if (!imageHats.TryGetValue(bodyId, out var part) || part.Hat == null)
+            if (!imageHats.TryGetValue(bodyId, out var imageHat) || imageHat.Hat == null)
             {
-                part = CreateImageHat(body);
-                imageHats[bodyId] = part;
+                imageHat = CreateImageHat(body);
+                imageHats[bodyId] = imageHat;
             }
             // Marked before the checks, so EndLobbyFrame leaves this hat's visibility to the code
             // below.
-            part.Used = true;
+            imageHat.Used = true;
 
             var hat = Cosmetics.Find(hatId);
             var sprite = body.sprite;
@@ -114,19 +114,19 @@ namespace BoplCosmetics
                         && sprite != null && TryShape(sprite, out shape)
                         && (!boardPicture || !tweak.Hide && shape.Eyes && !FillsScreen(body));
 
-            if (part.Hat.gameObject.activeSelf != show) part.Hat.gameObject.SetActive(show);
+            if (imageHat.Hat.gameObject.activeSelf != show) imageHat.Hat.gameObject.SetActive(show);
             if (!show) return;
 
-            if (part.Shown != hat.Sprite) { part.Hat.sprite = hat.Sprite; part.Shown = hat.Sprite; }
+            if (imageHat.Shown != hat.Sprite) { imageHat.Hat.sprite = hat.Sprite; imageHat.Shown = hat.Sprite; }
 
             var drawn = DrawnRect(body, sprite);
             // Converts sprite pixels to the picture's local space, with separate horizontal and
             // vertical factors for a stretched picture. A 100-pixel-wide sprite drawn 200 wide
             // gives 2.
             float screenPerPixel = drawn.width / sprite.rect.width;
-            float screenPerPixelHard = drawn.height / sprite.rect.height;
+            float screenPerPixelY = drawn.height / sprite.rect.height;
             // cx and cy are the head's middle and top in the picture's local space.
-            float cx = drawn.x + shape.X * screenPerPixel, cy = drawn.y + shape.Top * screenPerPixelHard;
+            float cx = drawn.x + shape.X * screenPerPixel, cy = drawn.y + shape.Top * screenPerPixelY;
             float span = (shape.Right - shape.Left) * screenPerPixel;
             // When a standing sprite is given, its full width sets the span, so the hat keeps one
             // size across frames.
@@ -151,13 +151,13 @@ namespace BoplCosmetics
                 {
                     // Eased by ten times the frame time, capped at 1, so the size doesn't jump
                     // between frames. The first value is taken as it is.
-                    part.Width = part.Width > 0f ? Mathf.Lerp(part.Width, width.Value, Mathf.Clamp01(Time.unscaledDeltaTime * 10f)) : width.Value;
-                    span = part.Width;
+                    imageHat.Width = imageHat.Width > 0f ? Mathf.Lerp(imageHat.Width, width.Value, Mathf.Clamp01(Time.unscaledDeltaTime * 10f)) : width.Value;
+                    span = imageHat.Width;
                 }
             }
             // With neither a standing sprite nor a new width, span stays this frame's measured
             // width.
-            if (TooSmall(shape, span, screenPerPixel)) { part.Hat.gameObject.SetActive(false); return; }
+            if (TooSmall(shape, span, screenPerPixel)) { imageHat.Hat.gameObject.SetActive(false); return; }
 
             /* On a board picture the hat is scaled by the picture's tweak and turned with the eyes
                as far as they lean away from a standing slime's. */
@@ -170,8 +170,8 @@ namespace BoplCosmetics
                 turn = (shape.RoundEyes ? Mathf.Clamp(shape.EyeTilt - StandingEyeTilt, -60f, 60f) : 0f) + tweak.Turn;
             }
 
-            Place(hat, cx, cy, span, 1f, out var bottomMiddle, out float width2, out float height);
-            Sprite idleSprite = hat.Sprite;
+            Place(hat, cx, cy, span, 1f, out var bottomMiddle, out float hatWidth, out float height);
+            Sprite hatSprite = hat.Sprite;
 
             /* Without a standing picture, the hat sinks into the head as deep as it rests on the
                standing slime. */
@@ -183,25 +183,25 @@ namespace BoplCosmetics
             if (idle == null && hat.RestDepth.HasValue && screenPerPixel > 0f)
             {
                 Vector2 at = new Vector2(drawn.x, drawn.y);
-                float? laid = Sunk(hat.Bottom, Mathf.RoundToInt(idleSprite.rect.width), Mathf.RoundToInt(idleSprite.rect.height),
+                float? laid = Sunk(hat.Bottom, Mathf.RoundToInt(hatSprite.rect.width), Mathf.RoundToInt(hatSprite.rect.height),
                     bottomMiddle - at,
-                    width2, height, turn, false,
+                    hatWidth, height, turn, false,
                     shape.Tops, shape.TopsOffset, Vector2.zero, 1f / screenPerPixel);
                 if (laid.HasValue) bottomMiddle.y -= hat.RestDepth.Value * height - laid.Value;
             }
             // Down is a share of the hat's height.
             bottomMiddle.y -= tweak.Down * height;
-            part.Rect.localPosition = new Vector3(bottomMiddle.x, bottomMiddle.y, 0f);
-            part.Rect.localRotation = Quaternion.Euler(0f, 0f, turn);
+            imageHat.Rect.localPosition = new Vector3(bottomMiddle.x, bottomMiddle.y, 0f);
+            imageHat.Rect.localRotation = Quaternion.Euler(0f, 0f, turn);
 
-            // The size is set directly, and the sprite's aspect already matches width2 to height.
-            part.Rect.sizeDelta = new Vector2(width2, height);
+            // The size is set directly, and the sprite's aspect already matches hatWidth to height.
+            imageHat.Rect.sizeDelta = new Vector2(hatWidth, height);
             var color = Color.white;
             color.a = body.color.a;
-            part.Hat.color = color;
+            imageHat.Hat.color = color;
 
             /* Kept as the picture's last child so it draws over the rest of it. */
-            if (part.Rect.GetSiblingIndex() != body.transform.childCount - 1) part.Rect.SetAsLastSibling();
+            if (imageHat.Rect.GetSiblingIndex() != body.transform.childCount - 1) imageHat.Rect.SetAsLastSibling();
         }
 
         private static ImageHat CreateImageHat(Image body)
