@@ -415,13 +415,13 @@ namespace BoplCosmetics
             {
                 // No eyes this frame: keep the last placement for a moment,
                 // mirrored if the body has turned round.
-                bool early = body.enabled && glasses.enabled
+                bool holding = body.enabled && glasses.enabled
                              && view.PlacedAt >= 0f
                              && Time.time - view.PlacedAt <= HoldWithoutEyes;
                 // Holding needs the glasses to have been placed within the last 0.3 s of scaled
                 // time. If the body has turned since then, the glasses' x position and turn are
                 // mirrored so they stay on the face.
-                if (early && body.flipX != view.PlacedFlip)
+                if (holding && body.flipX != view.PlacedFlip)
                 {
                     Transform turned = glasses.transform;
                     turned.localPosition = new Vector3(-turned.localPosition.x,
@@ -431,7 +431,7 @@ namespace BoplCosmetics
                     glasses.flipX = body.flipX;
                     view.PlacedFlip = body.flipX;
                 }
-                if (early)
+                if (holding)
                 {
                     // Carry the character's fade
                     Color tinted = glasses.color;
@@ -439,7 +439,7 @@ namespace BoplCosmetics
                     glasses.color = tinted;
                 }
                 // Past the hold, or with the body disabled, the glasses are hidden.
-                glasses.enabled = early;
+                glasses.enabled = holding;
                 return;
             }
 
@@ -447,9 +447,9 @@ namespace BoplCosmetics
             // giving the body renderer's local units. A pivot of (32,32), 64 per unit and an eye
             // at (48,40) give (0.25, 0.125).
             float perUnit = sprite.pixelsPerUnit;
-            Vector2 pictureMiddle = sprite.pivot;
-            Vector2 back = (backPoint - pictureMiddle) / perUnit;
-            Vector2 front = (frontPoint - pictureMiddle) / perUnit;
+            Vector2 pivot = sprite.pivot;
+            Vector2 back = (backPoint - pivot) / perUnit;
+            Vector2 front = (frontPoint - pivot) / perUnit;
 
             if (!Fit(view.Kind, back, front, view.StandingSpan,
                 out Vector2 bottomMiddle, out float turn, out float pixel))
