@@ -220,8 +220,8 @@ namespace BoplCosmetics
                         var frameFiles = item["frames"] as JArray;
                         // Allows 1 to 7 extra files. The loop still collects every element, and
                         // any non-string or non-matching one turns framesOk false.
-                        var framesOk = frameFiles != null && frameFiles.Count >= 1 && frameFiles.Count <= 7;
-                        if (framesOk) foreach (var frame in (JArray)item["frames"])
+                        var framesOk = frameFiles != null && frameFiles.Count >= 1 && frameFiles.Count <= MaxFrames - 1;
+                        if (framesOk) foreach (var frame in frameFiles)
                         { var f = frame.Type == JTokenType.String ? frame.ToString() : null; framesOk &= f != null && PicturePattern.IsMatch(f); frames.Add(f); }
                         // A present numeric "fps" is taken as given, a present non-number becomes
                         // null and fails the check below, and an absent "fps" defaults to 2
@@ -309,12 +309,12 @@ namespace BoplCosmetics
                 // flakes. A number must be a JSON integer: 100.0 is rejected.
                 var named = snow.Type == JTokenType.String ? snow.Value<string>().Trim().ToLowerInvariant() : null;
                 if (named == "none") recipe.Snow = 0;
-                else if (named == "light") recipe.Snow = 90;
-                else if (named == "medium") recipe.Snow = 180;
-                else if (named == "heavy") recipe.Snow = 360;
+                else if (named == "light") recipe.Snow = FestivePaint.LightSnow;
+                else if (named == "medium") recipe.Snow = FestivePaint.MediumSnow;
+                else if (named == "heavy") recipe.Snow = FestivePaint.HeavySnow;
                 // Or a number of flakes, from 0 to 600.
                 else if (snow.Type == JTokenType.Integer && snow.Value<int>() >= 0 && snow.Value<int>() <= 600) recipe.Snow = snow.Value<int>();
-                else return bad("\"snow\" must be none, light, medium, heavy or a number of flakes (0 to " + 600 + ")");
+                else return bad("\"snow\" must be none, light, medium, heavy or a number of flakes (0 to 600)");
             }
             return recipe;
         }
@@ -379,10 +379,10 @@ namespace BoplCosmetics
                     {
                         request.timeout = 20;
                         yield return request.SendWebRequest();
-                        var text = request.result == UnityWebRequest.Result.Success ? request.downloadHandler.data : null;
+                        var bytes = request.result == UnityWebRequest.Result.Success ? request.downloadHandler.data : null;
                         // The size limit applies to the raw bytes; the handler's decoded text is
                         // what gets kept. A reply that isn't JSON, such as a login page, is no list.
-                        if (text != null && text.Length > 0 && text.Length <= MaxListBytes && IsJson(request.downloadHandler.text)) { fresh = request.downloadHandler.text; from = i; }
+                        if (bytes != null && bytes.Length > 0 && bytes.Length <= MaxListBytes && IsJson(request.downloadHandler.text)) { fresh = request.downloadHandler.text; from = i; }
                         else errors.Add(new Uri(Sources[i]).Host + ": " + (request.error ?? "empty, too big or not JSON"));
                     }
                 }
@@ -416,7 +416,7 @@ namespace BoplCosmetics
                             using (var request = UnityWebRequest.Get(source + file))
                             {
                                 request.timeout = 20;
-                                if (haveCopy && tags.TryGetValue(tagKey, out var tie)) request.SetRequestHeader("If-None-Match", tie);
+                                if (haveCopy && tags.TryGetValue(tagKey, out var savedTag)) request.SetRequestHeader("If-None-Match", savedTag);
                                 yield return request.SendWebRequest();
                                 // A 304 ends the search and leaves the saved copy untouched,
                                 // counted as unchanged.
@@ -505,7 +505,7 @@ namespace BoplCosmetics
                     // fetch and was never saved leaves the item out until a later run has it.
                     var picture = ReadSavedBytes(entry.Picture);
                     if (!IsPng(picture)) { Plugin.Log?.LogWarning("Online cosmetics list: no picture for \"" + entry.Id + "\" yet; it's left out."); continue; }
-                    if (entry.Type == GlassesType) { var showing = new Cosmetics.Glasses { Id = entry.Id, Name = entry.Name, Picture = picture, Owners = entry.Owners, BackEye = entry.BackEye, FrontEye = entry.FrontEye }; glasses.Add(showing); if (me != 0 && showing.CanWear(me)) mine.Add(showing.Name + " (glasses)"); continue; }
+                    if (entry.Type == GlassesType) { var pair = new Cosmetics.Glasses { Id = entry.Id, Name = entry.Name, Picture = picture, Owners = entry.Owners, BackEye = entry.BackEye, FrontEye = entry.FrontEye }; glasses.Add(pair); if (me != 0 && pair.CanWear(me)) mine.Add(pair.Name + " (glasses)"); continue; }
                     // Frames are read in order after the colour's own picture. If any frame file
                     // is missing, the whole animation is dropped and the colour stays still,
                     // rather than playing a partial loop.
@@ -537,16 +537,16 @@ namespace BoplCosmetics
         /// The saved ETags, one "host path etag" per line; a line without its three parts isn't taken in.
         internal static Dictionary<string, string> ParseTags(string text)
         {
-            var ties = new Dictionary<string, string>();
+            var tags = new Dictionary<string, string>();
             foreach (var line in (text ?? "").Split(new[] { '\n' }))
             {
                 // Splitting into at most three parts keeps an ETag that contains spaces whole. A
                 // trailing \r is dropped so Windows line endings read the same, and a later line
                 // for the same key overwrites an earlier one.
                 var parts = line.TrimEnd('\r').Split(new[] { ' ' }, 3);
-                if (parts.Length == 3 && parts[2].Length > 0) ties[parts[0] + " " + parts[1]] = parts[2];
+                if (parts.Length == 3 && parts[2].Length > 0) tags[parts[0] + " " + parts[1]] = parts[2];
             }
-            return ties;
+            return tags;
         }
 
         /// <summary>
