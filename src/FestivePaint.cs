@@ -13,7 +13,7 @@ namespace BoplCosmetics;
 /// <summary>Dresses the texture of the Snowy and Festive platforms.</summary>
 internal static class FestivePaint
 {
-	/// <summary>Snow depths, in pixels.</summary>
+	/// <summary>Numbers of snowflakes falling over a match.</summary>
 	internal const int LightSnow = 90;
 	internal const int MediumSnow = 180;
 	internal const int HeavySnow = 360;
@@ -66,8 +66,7 @@ internal static class FestivePaint
 	private static readonly Color32 Socket = new Color32(60, 60, 64, 255);
 
 	/// <summary>
-	/// Largest tilt of a light either way, in radians; the grass test also uses it as its
-	/// saturation threshold.
+	/// Largest tilt of a light either way, in radians.
 	/// </summary>
 	private const float MaxTilt = 0.35f;
 
@@ -98,7 +97,7 @@ internal static class FestivePaint
 
 			// A hue between 0.15 and 0.45 is about 54° to 162°. Pure green (0, 255, 0) has hue 1/3
 			// and saturation 1, so it passes.
-			if (hue > 0.15f && hue < 0.45f && saturation > MaxTilt) // Grass.
+			if (hue > 0.15f && hue < 0.45f && saturation > 0.35f) // Grass.
 			{
 				// For example, value 0.71 gives (0.21 / 0.42)^1.3 = 0.5^1.3 ≈ 0.41 of the way from
 				// GrassDark to GrassLight.
