@@ -592,9 +592,9 @@ namespace BoplCosmetics
                 {
                     width = pixels.width; height = pixels.height; // the copies below use the full width/height
                     Color32[] colors = pixels.GetPixels32();
-                    Color32[] cores = outline.GetPixels32();
+                    Color32[] outlineColors = outline.GetPixels32();
                     // Alpha is the outline's red value at the same index.
-                    for (int i = 0; i < colors.Length; i++) colors[i].a = cores[i].r;
+                    for (int i = 0; i < colors.Length; i++) colors[i].a = outlineColors[i].r;
 
                     var texture = new Texture2D(width, height, TextureFormat.RGBA32, true)
                     {
@@ -864,7 +864,7 @@ namespace BoplCosmetics
 
             // Reading happens here on the main thread; the worker only touches the array it is
             // handed.
-            if (!SpritePixels.TryRead(sprite, out Color32[] texture, out int texWidth, out int texHeight))
+            if (!SpritePixels.TryRead(sprite, out Color32[] pixels, out int texWidth, out int texHeight))
             {
                 painted[key] = null; // not readable - not tried again
                 if (!warnedRead)
@@ -877,15 +877,15 @@ namespace BoplCosmetics
             // The texture built later is at least as large as both the readable area and the
             // sprite rect.
             int fullWidth = Mathf.Max(texWidth, Mathf.RoundToInt(rect.width)), fullHeight = Mathf.Max(texHeight, Mathf.RoundToInt(rect.height));
-            var pivot = sprite.textureRectOffset; // where the rect lies inside its full texture
+            var offset = sprite.textureRectOffset; // where the rect lies inside its full texture
             // The offsets are clamped so the readable area always fits in the full texture: with
             // fullWidth 312 and texWidth 300, an x offset of 20 becomes 12.
             var job = new Job
             {
-                Key = key, Pixels = texture, Width = texWidth, Height = texHeight,
+                Key = key, Pixels = pixels, Width = texWidth, Height = texHeight,
                 FullWidth = fullWidth, FullHeight = fullHeight,
-                OffsetX = Mathf.Clamp(Mathf.RoundToInt(pivot.x), 0, fullWidth - texWidth),
-                OffsetY = Mathf.Clamp(Mathf.RoundToInt(pivot.y), 0, fullHeight - texHeight),
+                OffsetX = Mathf.Clamp(Mathf.RoundToInt(offset.x), 0, fullWidth - texWidth),
+                OffsetY = Mathf.Clamp(Mathf.RoundToInt(offset.y), 0, fullHeight - texHeight),
                 Pivot = new Vector2(sprite.pivot.x / fullWidth, sprite.pivot.y / fullHeight),
                 PixelsPerUnit = sprite.pixelsPerUnit, Filter = sprite.texture != null ? sprite.texture.filterMode : FilterMode.Bilinear
             };
