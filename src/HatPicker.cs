@@ -781,8 +781,8 @@ namespace BoplCosmetics
             {
                 // Only y matters: the first line's descender is converted from the text rect's
                 // local space into space.
-                Vector3 last = new Vector3(rect.rect.center.x, info.lineInfo[0].descender, 0f);
-                float candidate = space.InverseTransformPoint(rect.TransformPoint(last)).y;
+                Vector3 descender = new Vector3(rect.rect.center.x, info.lineInfo[0].descender, 0f);
+                float candidate = space.InverseTransformPoint(rect.TransformPoint(descender)).y;
                 // The descender is accepted only within 1 unit of the text rect, which guards
                 // against stale or unset line info.
                 if (candidate > bounds.yMin - 1f && candidate < bounds.yMax + 1f)
@@ -799,23 +799,23 @@ namespace BoplCosmetics
             // test.
             CharacterSelectBox box = ui.Box;
             TeamSelector team = null;
-            bool visible = false;
-            foreach (SelectableMonoBehaviour mode in box.selectables)
+            bool animating = false;
+            foreach (SelectableMonoBehaviour selectable in box.selectables)
             {
-                if (mode == null || !mode.gameObject.activeInHierarchy)
+                if (selectable == null || !selectable.gameObject.activeInHierarchy)
                     continue;
                 // The first active TeamSelector counts as the team row. Only it and ability
                 // selectables take part in the animation check.
-                if (mode is TeamSelector found && team == null)
+                if (selectable is TeamSelector found && team == null)
                     team = found;
-                else if (!(mode is SelectAbility))
+                else if (!(selectable is SelectAbility))
                     continue;
-                AnimateTransformUI animate = mode.GetComponent<AnimateTransformUI>();
-                visible |= animate != null && animate.isActiveAndEnabled;
+                AnimateTransformUI animate = selectable.GetComponent<AnimateTransformUI>();
+                animating |= animate != null && animate.isActiveAndEnabled;
             }
             // The measurement is skipped only after one already exists, so the first call measures
             // even mid-animation.
-            if (visible && ui.TeamMeasured)
+            if (animating && ui.TeamMeasured)
                 return;
             // Reset before measuring, so a missing team selector or one with no drawn images
             // leaves TeamShown and HasRing false.
@@ -825,28 +825,28 @@ namespace BoplCosmetics
             if (team == null)
                 return;
             bool any = false;
-            Rect last = new Rect();
+            Rect union = new Rect();
             // Union of the drawn bounds of the team selector's active child images, excluding its
             // own image.
             foreach (Image image in team.GetComponentsInChildren<Image>(false))
             {
                 if (image.gameObject == team.gameObject || !TryDrawnBounds(image, space, out Rect r))
                     continue;
-                last = any ? Rect.MinMaxRect(Mathf.Min(last.xMin, r.xMin), Mathf.Min(last.yMin, r.yMin),
-                    Mathf.Max(last.xMax, r.xMax), Mathf.Max(last.yMax, r.yMax)) : r;
+                union = any ? Rect.MinMaxRect(Mathf.Min(union.xMin, r.xMin), Mathf.Min(union.yMin, r.yMin),
+                    Mathf.Max(union.xMax, r.xMax), Mathf.Max(union.yMax, r.yMax)) : r;
                 any = true;
             }
             if (!any)
                 return;
             ui.TeamShown = true;
-            ui.Team = last;
-            foreach (SelectableMonoBehaviour mode in box.selectables)
+            ui.Team = union;
+            foreach (SelectableMonoBehaviour selectable in box.selectables)
             {
                 // Only ability circles whose top lies below the team row's middle count. With
                 // Team.yMin −40 and height 20, a circle qualifies when its top is under −30.
-                if (!(mode is SelectAbility ability) || !ability.gameObject.activeInHierarchy
+                if (!(selectable is SelectAbility ability) || !ability.gameObject.activeInHierarchy
                     || ability.Skip || !TryDrawnBounds(ability.BorderRenderer, space, out Rect c)
-                    || c.yMax >= last.yMin + 0.5f * last.height)
+                    || c.yMax >= union.yMin + 0.5f * union.height)
                     continue;
                 // Keeps the highest qualifying circle top, the tightest floor for the button.
                 if (!ui.HasRing || c.yMax > ui.RingTop)
@@ -894,9 +894,9 @@ namespace BoplCosmetics
             // Returns the smallest height among visible ability circles, or 0 when there are none,
             // which Measure reads as no circles.
             float best = 0f;
-            foreach (SelectableMonoBehaviour mode in box.selectables)
+            foreach (SelectableMonoBehaviour selectable in box.selectables)
             {
-                if (!(mode is SelectAbility ability) || !ability.gameObject.activeInHierarchy
+                if (!(selectable is SelectAbility ability) || !ability.gameObject.activeInHierarchy
                     || ability.Skip || ability.BorderRenderer == null)
                     continue;
                 if (TryBounds(ability.BorderRenderer.rectTransform, space, out Rect rect)
@@ -935,11 +935,11 @@ namespace BoplCosmetics
             edge = new Color(0.04f, 0.32f, 0.36f);
             if (box.selectables != null)
             {
-                foreach (SelectableMonoBehaviour mode in box.selectables)
+                foreach (SelectableMonoBehaviour selectable in box.selectables)
                 {
                     // The first TeamSelector with a valid selected index supplies both colours,
                     // forced opaque.
-                    if (mode is TeamSelector teamSelector && teamSelector.teams != null
+                    if (selectable is TeamSelector teamSelector && teamSelector.teams != null
                         && teamSelector.teams.teamColors != null
                         && teamSelector.selectedIndex >= 0
                         && teamSelector.selectedIndex < teamSelector.teams.teamColors.Length)
@@ -1010,13 +1010,13 @@ namespace BoplCosmetics
                         Sprite[] idle = colourRow.wobbleAnimation != null ? colourRow.wobbleAnimation.idleAnimation : null;
                         // The first idle frame of the wobble animation goes to the character and
                         // wobble images; the ready image gets null.
-                        Sprite readyMark = idle != null && idle.Length > 0 ? idle[0] : null;
+                        Sprite standing = idle != null && idle.Length > 0 ? idle[0] : null;
                         string glasses = Cosmetics.GlassesOfBox(box);
-                        GlassesDisplay.ShowOnImage(colourRow.character, glasses, readyMark, false);
-                        GlassesDisplay.ShowOnImage(colourRow.wobbleCharacter, glasses, readyMark, false);
+                        GlassesDisplay.ShowOnImage(colourRow.character, glasses, standing, false);
+                        GlassesDisplay.ShowOnImage(colourRow.wobbleCharacter, glasses, standing, false);
                         GlassesDisplay.ShowOnImage(colourRow.readyCharacter, glasses, null, false);
-                        HatDisplay.ShowOnImage(colourRow.character, id, readyMark, false);
-                        HatDisplay.ShowOnImage(colourRow.wobbleCharacter, id, readyMark, false);
+                        HatDisplay.ShowOnImage(colourRow.character, id, standing, false);
+                        HatDisplay.ShowOnImage(colourRow.wobbleCharacter, id, standing, false);
                         HatDisplay.ShowOnImage(colourRow.readyCharacter, id, null, false);
                     }
                     if (GameLobby.isOnlineGame && onlineHandler != null && onlineHandler.networkPlayerBoxes != null)
