@@ -434,25 +434,24 @@ namespace BoplCosmetics
             if (pic == null) return;
             string key = PaintKey(color, part);
             Dictionary<string, Sprite> copies = CopiesOf(key);
-            string onIt = key + "\n" + pic.Key;
-            if (copies.ContainsKey(pic.Key) || jobs.ContainsKey(onIt)) return;
+            string jobKey = key + "\n" + pic.Key;
+            if (copies.ContainsKey(pic.Key) || jobs.ContainsKey(jobKey)) return;
             int at = color.IndexOf(FrameSeparator);
             int frame = 0;
             // A frame number that doesn't parse leaves frame 0.
             if (at > 0) int.TryParse(color.Substring(at + 1), out frame);
             string name = at > 0 ? color.Substring(0, at) : color;
             Cosmetics.ListColor listed = Cosmetics.FindColor(name);
-            Color32[] asImages; int asW, asH;
             // Checked here on the main thread, so a list colour with no pixels for this frame is
             // settled before any job starts; the pixels themselves aren't used here.
-            bool listPicture = listed != null && listed.TryGetPixels(frame, out asImages, out asW, out asH);
+            bool listPicture = listed != null && listed.TryGetPixels(frame, out _, out _, out _);
             // “rainbow” and “norway” aren't on the list.
             if (listed == null && name != Cosmetics.RainbowColor && name != Cosmetics.NorwayColor || listed != null && !listPicture) { copies[pic.Key] = null; return; }
             bool lying = LyingLeftPictures.Contains(pic.Name);
             var job = new PaintJob { Key = key, Pic = pic, Color = color, Part = part };
             // Filed before the work is queued, so a second call meanwhile sees the job and
             // returns.
-            jobs[onIt] = job;
+            jobs[jobKey] = job;
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
                 // Any exception becomes a null result, which FinishPaintJobs caches as a failed
@@ -683,8 +682,8 @@ namespace BoplCosmetics
                     // green 160, so it is 0.16 white plus 0.63 of the paint, with the source's
                     // full alpha since 160 ≥ 32. Green below 32 scales the alpha down: green 8
                     // keeps a quarter.
-                    int blackness = c.r - mid;
-                    float whiteness = mid / 255f, greenness = green / 255f, redness = blackness / 255f, coverage = Math.Min(1f, green / 32f);
+                    int red = c.r - mid;
+                    float whiteness = mid / 255f, greenness = green / 255f, redness = red / 255f, coverage = Math.Min(1f, green / 32f);
                     paint[index] = new Color32(ToByte(whiteness + greenness * paintedHere.r + redness * Mouth.r),
                                                ToByte(whiteness + greenness * paintedHere.g + redness * Mouth.g),
                                                ToByte(whiteness + greenness * paintedHere.b + redness * Mouth.b), (byte)Math.Round(c.a * coverage));
@@ -800,9 +799,9 @@ namespace BoplCosmetics
                 // Packs RGB into one int, with alpha under 128 counted as white 0xffffff. Ties
                 // keep the colour that first reached the highest count; a zero-width picture gives
                 // black.
-                int dark = p.a < 128 ? 0xffffff : p.r << 16 | p.g << 8 | p.b, count;
-                counts.TryGetValue(dark, out count); counts[dark] = ++count;
-                if (count > bestCount) { bestCount = count; bestValue = dark; }
+                int rgb = p.a < 128 ? 0xffffff : p.r << 16 | p.g << 8 | p.b, count;
+                counts.TryGetValue(rgb, out count); counts[rgb] = ++count;
+                if (count > bestCount) { bestCount = count; bestValue = rgb; }
             }
             return new Color((bestValue >> 16 & 0xff) / 255f, (bestValue >> 8 & 0xff) / 255f, (bestValue & 0xff) / 255f);
         }
@@ -827,11 +826,11 @@ namespace BoplCosmetics
             // of the same kind replaces it when more common. So the most common non-white shade
             // wins if any exists, else the most common white one: 70% white, 20% shade A, 10%
             // shade B gives A.
-            int best = -1, bestCount = 0; bool preferWhite = true;
+            int best = -1, bestCount = 0; bool bestIsWhite = true;
             foreach (var one in shades)
             {
                 bool white = IsWhite(one.Key);
-                if (best < 0 || (preferWhite && !white || (white == preferWhite && one.Value > bestCount))) { best = one.Key; bestCount = one.Value; preferWhite = white; }
+                if (best < 0 || (bestIsWhite && !white || (white == bestIsWhite && one.Value > bestCount))) { best = one.Key; bestCount = one.Value; bestIsWhite = white; }
             }
             // Within the winning shade, the most common exact colour is the answer.
             int most = 0xffffff, mostCount = 0;
