@@ -963,8 +963,8 @@ namespace BoplCosmetics
                 imagePaints[id] = entry;
             }
             entry.Used = true;
-            // ArrowNudge doubles as the alpha at or under which the Image counts as invisible.
-            bool shown = colored && body.enabled && body.isActiveAndEnabled && body.color.a > ArrowNudge;
+            // An Image at or under 0.01 alpha counts as invisible.
+            bool shown = colored && body.enabled && body.isActiveAndEnabled && body.color.a > 0.01f;
             Material material = shown ? AddOnMaterial(body.sprite, Cosmetics.NormalizeColor(color)) : null;
             // A list colour with an add-on material draws the Image's own sprite through it;
             // otherwise the painted copy, which is null while it is painted in the background and
@@ -1147,7 +1147,7 @@ namespace BoplCosmetics
         /// <summary>The colour of the player whose material this is, or a copy of it; <c>null</c> for any other.</summary>
         private static string ColorOf(Material material)
         {
-            // Matches the player's own material, or any material with the same shader and the same
+            // Matches the player's playerMaterial material, or any material with the same shader and the same
             // name once " (Instance)" marks are stripped; the first player in colors to match
             // wins. Results, null included, are cached by instance id.
             if (material == null) return null;
@@ -1158,9 +1158,9 @@ namespace BoplCosmetics
             string name = WithoutCopyMarks(material.name);
             foreach (var pair in colors)
             {
-                Material own = pair.Key;
-                if (own == null) continue;
-                if (material == own || material.shader == own.shader && name == WithoutCopyMarks(own.name))
+                Material playerMaterial = pair.Key;
+                if (playerMaterial == null) continue;
+                if (material == playerMaterial || material.shader == playerMaterial.shader && name == WithoutCopyMarks(playerMaterial.name))
                 {
                     color = pair.Value;
                     break;
@@ -1418,9 +1418,9 @@ namespace BoplCosmetics
                     dead.Add(pair.Key);
                     continue;
                 }
-                // Sliced, tiled and filled Images, and ones at or under ArrowNudge alpha, aren't
+                // Sliced, tiled and filled Images, and ones at or under 0.01 alpha, aren't
                 // painted.
-                bool shown = source.isActiveAndEnabled && source.type == Image.Type.Simple && source.color.a > ArrowNudge;
+                bool shown = source.isActiveAndEnabled && source.type == Image.Type.Simple && source.color.a > 0.01f;
                 Material material = shown ? AddOnMaterial(source.sprite, ColorOf(source.material)) : null;
                 Sprite sprite = material != null ? source.sprite : shown ? PaintOf(source.sprite, ColorOf(source.material), Part.Body) : null;
                 AddOns.SetMaterial(paint, material);
