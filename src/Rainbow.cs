@@ -1147,7 +1147,7 @@ namespace BoplCosmetics
         /// <summary>The colour of the player whose material this is, or a copy of it; <c>null</c> for any other.</summary>
         private static string ColorOf(Material material)
         {
-            // Matches the player's playerMaterial material, or any material with the same shader and the same
+            // Matches the player's own material, or any material with the same shader and the same
             // name once " (Instance)" marks are stripped; the first player in colors to match
             // wins. Results, null included, are cached by instance id.
             if (material == null) return null;
