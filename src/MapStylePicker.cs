@@ -159,8 +159,8 @@ static class MapStylePicker
         pill.sizeDelta = Size;
 
         edge = Pill("Edge", Size, Edge);
-        // 8 less on each axis leaves a 4-unit ring of the edge colour on every side.
-        fill = Pill("Fill", Size - new Vector2(8, 8), Fill);
+        // EdgeWidth less on each side leaves a 4-unit ring of the edge colour all round.
+        fill = Pill("Fill", Size - new Vector2(2 * EdgeWidth, 2 * EdgeWidth), Fill);
 
         // A small caption above the name: without it the arrows read as a number
         // control, and this one changes the look of the whole lobby.
@@ -186,7 +186,7 @@ static class MapStylePicker
         var image = HatPicker.NewImage(name, pill, HatPicker.RoundedSprite, sliced: true);
         image.rectTransform.sizeDelta = size;
         // Corners as round as the pill is tall.
-        image.pixelsPerUnitMultiplier = 50f / (size.y / 2f);
+        image.pixelsPerUnitMultiplier = HatPicker.RoundedBorder / (size.y / 2f);
         image.color = color;
         return image;
     }
