@@ -21,7 +21,7 @@ static class LoadedArrow
 {
     /// <summary>
     /// Largest number of non-green cells a gap may span and still join a run to the arrow, and the
-    /// depth cut-off in the border pass; 7, one past it, stands for out of reach.
+    /// depth cut-off in the border pass; Gap + 1, one past it, stands for out of reach.
     /// </summary>
     const int Gap = 6;
 
@@ -120,7 +120,7 @@ static class LoadedArrow
         var nearer = new LinkedList<int>();
         for (int i = 0; i < n; i++)
         {
-            distance[i] = 7;
+            distance[i] = Gap + 1;
             if (label[i] >= 0 && arrow[label[i]]) { distance[i] = 0; nearer.AddLast(i); }
         }
         while (nearer.Count > 0)
@@ -157,7 +157,7 @@ static class LoadedArrow
         var beyond = new Queue<int>();
         for (int i = 0; i < n; i++)
         {
-            depth[i] = 7;
+            depth[i] = Gap + 1;
             int x = i % width, y = i / width;
             // Seeds are non-green cells on the image's edge with alpha under 40.
             if ((x == 0 || y == 0 || x == width - 1 || y == height - 1) && label[i] < 0 && pixels[i].a < 40)
